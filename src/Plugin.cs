@@ -13,7 +13,7 @@ using Unity.Netcode;
 
 namespace SpawnMenu
 {
-    [BepInPlugin("RalreRa.com.SpawnMenu", "Spawn Menu", "2.0.1")]
+    [BepInPlugin(PluginMetadata.Guid, PluginMetadata.Name, PluginMetadata.Version)]
     public class Plugin : BaseUnityPlugin
     {
         // ---------------- Data models ----------------
@@ -408,7 +408,7 @@ namespace SpawnMenu
             if (_harmony != null)
             {
                 // Removes only the patches registered under this plugin's Harmony id.
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
                 _harmony = null;
             }
 
