@@ -1,6 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects: a NetworkManager that can host (listening server with
 // the host's player object), its registered prefab list, and NetworkObjects that the server spawns.
-// There is no transport and no client; spawning only marks the object as spawned.
+// There is no transport and no client; spawning only marks the object as spawned, and a shutdown
+// despawns the objects but leaves them in the scene.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -87,7 +88,7 @@ namespace Unity.Netcode
         public bool IsPlayerObject { get; private set; }
         public ulong OwnerClientId { get; private set; }
 
-        public bool IsLocalPlayer => IsSpawned && IsPlayerObject && NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
+        public bool IsLocalPlayer => IsPlayerObject && NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
 
         /// <summary>Only a listening server may spawn.</summary>
         public void Spawn(bool destroyWithScene = false)
