@@ -37,7 +37,6 @@ public class AllItems : ScriptableObject
 
         GameObject instance = Instantiate(item.prefab, position, Quaternion.identity);
         ItemInstance itemInstance = instance.GetComponent<ItemInstance>() ?? instance.AddComponent<ItemInstance>();
-        itemInstance.data = item;
         instance.GetComponent<NetworkObject>()?.Spawn(true);
         return itemInstance;
     }
@@ -45,7 +44,6 @@ public class AllItems : ScriptableObject
 
 public class ItemInstance : MonoBehaviour
 {
-    public ItemData data;
 }
 
 public class StealableObject : MonoBehaviour
@@ -68,9 +66,7 @@ public class StealableObject : MonoBehaviour
     {
         None = 0,
         Weapon = 1,
-        Hazard = 2,
-        Food = 4,
-        Valuable = 8
+        Hazard = 2
     }
 
     [Flags]

@@ -84,7 +84,6 @@ public class InteractableObject : MonoBehaviour
     public enum Type
     {
         None = 0,
-        Door,
         SeagullNest
     }
 
@@ -95,8 +94,7 @@ public class RoomManager : MonoBehaviour
 {
     public enum RoomQuery
     {
-        Default,
-        CurrentRoomOnly
+        Default
     }
 
     public static RoomManager Instance { get; private set; }

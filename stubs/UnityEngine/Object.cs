@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => _id;
 
-        public override string ToString() => name;
-
         private static bool IsNull(Object o) => o is null || o._destroyed;
 
         /// <summary>Copies the GameObject with its children and components into the active scene as "name(Clone)".</summary>

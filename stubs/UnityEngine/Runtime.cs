@@ -10,7 +10,6 @@ namespace UnityEngine
     public static class Time
     {
         public static double timeAsDouble { get; internal set; }
-        public static float time => (float)timeAsDouble;
         public static float unscaledTime => (float)timeAsDouble;
         public static float deltaTime { get; internal set; }
     }

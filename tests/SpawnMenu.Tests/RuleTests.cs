@@ -15,12 +15,7 @@ namespace SpawnMenu.Tests
         [InlineData("Vase", EquipmentType.None, 1, 4, "Vase    [Objects]")]
         public void ItemCategory_OverrideThenEquipmentThenStackThenObjects(string name, EquipmentType equipment, int stack, int tab, string expected)
         {
-            Game.Boot();
-            AddItem(name, equipment, stack);
-            Game.HostLobby();
-            Game.StartLevel();
-            Simulation.Run(1f);
-            Open();
+            OpenInLevel(() => AddItem(name, equipment, stack));
             Tab(tab);
             Assert.Contains(expected, Entries);
         }
@@ -75,12 +70,7 @@ namespace SpawnMenu.Tests
         [InlineData("rc_toy_box", EquipmentType.None, 1, "rc_toy_box    [Objects]")]
         public void DisplayName_TitleCaseForPlayerCategoriesRawElsewhere(string name, EquipmentType equipment, int stack, string expected)
         {
-            Game.Boot();
-            AddItem(name, equipment, stack);
-            Game.HostLobby();
-            Game.StartLevel();
-            Simulation.Run(1f);
-            Open();
+            OpenInLevel(() => AddItem(name, equipment, stack));
             Assert.Contains(expected, Entries);
         }
     }
