@@ -100,7 +100,12 @@ namespace BepInEx.Configuration
         /// <summary>Parses the text as the setting's type; throws when it can't.</summary>
         public void SetSerializedValue(string text)
         {
-            BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true) : Convert.ChangeType(text, SettingType, CultureInfo.InvariantCulture);
+            BoxedValue = Parse(text, SettingType);
+        }
+
+        internal static object Parse(string text, Type type)
+        {
+            return type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         protected void OnSettingChanged()
@@ -142,7 +147,6 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<(string, string), string> _fileValues = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-        private bool _loading;
 
         /// <summary>Reads the values already in the file, if it exists.</summary>
         public ConfigFile(string configPath)
@@ -171,33 +175,26 @@ namespace BepInEx.Configuration
         /// <summary>Takes the file's value when there is a readable one, else the default, and writes the file.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
-            _entries.Add(entry);
-
+            T value = defaultValue;
             if (_fileValues.TryGetValue((section, key), out string text))
             {
-                _loading = true;
                 try
                 {
-                    entry.SetSerializedValue(text);
+                    value = (T)ConfigEntryBase.Parse(text, typeof(T));
                 }
                 catch (Exception)
                 {
-                    entry.Value = defaultValue;
-                }
-                finally
-                {
-                    _loading = false;
                 }
             }
 
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, value, description);
+            _entries.Add(entry);
             Save();
             return entry;
         }
 
         public void Save()
         {
-            if (_loading) return;
             List<string> lines = new List<string>();
             foreach (IGrouping<string, ConfigEntryBase> section in _entries.GroupBy(e => e.Section))
             {

@@ -197,11 +197,13 @@ namespace UnityEngine
 
         internal static string TextField(Rect position, string text)
         {
+            if (s_pendingText != null && enabled)
+            {
+                text = s_pendingText;
+                s_pendingText = null;
+            }
+
             Record(GuiControlKind.TextField, text, position);
-            if (s_pendingText == null || !enabled) return text;
-            text = s_pendingText;
-            s_pendingText = null;
-            s_drawn[s_drawn.Count - 1].Text = text;
             return text;
         }
 

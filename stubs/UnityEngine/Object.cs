@@ -36,6 +36,8 @@ namespace UnityEngine
 
         private static bool IsNull(Object o) => o is null || o._destroyed;
 
+        private static GameObject GameObjectOf(Object o) => o as GameObject ?? (o as Component)?.gameObject;
+
         /// <summary>Copies the GameObject with its children and components into the active scene as "name(Clone)".</summary>
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
@@ -70,7 +72,7 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target)
         {
-            GameObject gameObject = target as GameObject ?? (target as Component)?.gameObject;
+            GameObject gameObject = GameObjectOf(target);
             if (gameObject != null) gameObject.transform.root.gameObject._scene = SceneManager.DontDestroyOnLoadScene;
         }
 
@@ -81,7 +83,7 @@ namespace UnityEngine
         {
             return s_live.OfType<T>().Where(o =>
             {
-                GameObject gameObject = o as GameObject ?? (o as Component)?.gameObject;
+                GameObject gameObject = GameObjectOf(o);
                 return gameObject != null && gameObject.scene.IsValid() && gameObject.activeInHierarchy;
             }).ToArray();
         }
