@@ -626,7 +626,8 @@ namespace SpawnMenu
             _currentTab = 0;
             _hasCachedPlacementTransform = false;
 
-            // Forces the styles to be recreated next time the menu is drawn.
+            // Forces the styles to be recreated next time the menu is drawn, and frees the old window texture.
+            if (_windowStyle != null) Destroy(_windowStyle.normal.background);
             _headerStyle = null;
             _windowStyle = null;
             _buttonStyle = null;
